@@ -461,7 +461,7 @@ namespace PAControlBoard
             }
             set 
             {
-                if (value >= FAN_TEMPERATURE_MIN && value <= FAN_TEMPERATURE_MAX)
+                if (value >= FAN_TEMPERATURE_MIN && value <= FAN_START_TEMPERATURE_MAX)
                     _eeprom[TEMPERATURE_FAN_START_ADDR] = (byte)value;
             }
         }
@@ -998,7 +998,7 @@ namespace PAControlBoard
                 Array.ConstrainedCopy(data, 0, _eeprom, user_str_value_addr, data.Length);
                 if (data.Length < 16)
                 {
-                    for (int i=data.Length; i <= 16; i++)
+                    for (int i=data.Length; i < 16; i++)
                     {
                         _eeprom[user_str_value_addr + i] = (byte)' ';
                     }
@@ -1594,7 +1594,7 @@ namespace PAControlBoard
             }
             if (SwrProtection * 10 < swr_protection_min)
             {
-                SwrProtection = 1;
+                SwrProtection = (decimal)swr_protection_min / 10;
                 cor_flag = true;
             }
             if (SwrWarning1 * 1000 > swr_warning_max || SwrWarning1 * 1000 < swr_warning_min)
