@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using PABoard;
-using PAControlBoard;
 using Xunit;
 
 namespace PAControlBoard.Tests

@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using PAControlBoard;
 using Xunit;
 using static PAControlBoard.Tests.JobTests;
 
