@@ -490,9 +490,9 @@ namespace PAControlBoard
                 // keeps room for its neighbours: temp1 can go up to 114 and temp7 down to 6.
                 if (value >= FAN_TEMPERATURE_MIN && value <= (FAN_TEMPERATURE_MAX - 6))
                 {
-                    if (value+1 > FanTemp2) FanTemp2 = value+1;
-
                     _eeprom[fan_temp1_addr] = (byte)value;
+
+                    if (value+1 > FanTemp2) FanTemp2 = value+1;
                 }
             }
         }
@@ -506,10 +506,10 @@ namespace PAControlBoard
             {
                 if (value >= FAN_TEMPERATURE_MIN + 1 && value <= (FAN_TEMPERATURE_MAX - 5))
                 {
+                    _eeprom[fan_temp2_addr] = (byte)value;
+
                     if (value + 1 > FanTemp3) FanTemp3 = (byte)(value + 1);
                     if (value - 1 < FanTemp1) FanTemp1 = (byte)(value - 1);
-
-                    _eeprom[fan_temp2_addr] = (byte)value;
                 }
             }
         }
@@ -523,10 +523,10 @@ namespace PAControlBoard
             {
                 if (value >= FAN_TEMPERATURE_MIN + 2 && value <= (FAN_TEMPERATURE_MAX - 4))
                 {
+                    _eeprom[fan_temp3_addr] = (byte)value;
+
                     if (value + 1 > FanTemp4) FanTemp4 = value + 1;
                     if (value - 1 < FanTemp2) FanTemp2 = value - 1;
-
-                    _eeprom[fan_temp3_addr] = (byte)value;
                 }
             }
         }
@@ -540,10 +540,10 @@ namespace PAControlBoard
             {
                 if (value >= FAN_TEMPERATURE_MIN + 3 && value <= (FAN_TEMPERATURE_MAX - 3))
                 {
+                    _eeprom[fan_temp4_addr] = (byte)value;
+
                     if (value + 1 > FanTemp5) FanTemp5 = value + 1;
                     if (value - 1 < FanTemp3) FanTemp3 = value - 1;
-
-                    _eeprom[fan_temp4_addr] = (byte)value;
                 }
             }
         }
@@ -558,10 +558,10 @@ namespace PAControlBoard
             {
                 if (value >= FAN_TEMPERATURE_MIN + 4 && value <= (FAN_TEMPERATURE_MAX - 2))
                 {
+                    _eeprom[fan_temp5_addr] = (byte)value;
+
                     if (value + 1 > FanTemp6) FanTemp6 = value + 1;
                     if (value - 1 < FanTemp4) FanTemp4 = value - 1;
-
-                    _eeprom[fan_temp5_addr] = (byte)value;
                 }
             }
         }
@@ -576,10 +576,10 @@ namespace PAControlBoard
             {
                 if (value >= FAN_TEMPERATURE_MIN + 5 && value <= (FAN_TEMPERATURE_MAX - 1))
                 {
+                    _eeprom[fan_temp6_addr] = (byte)value;
+
                     if (value + 1 > FanTemp7) FanTemp7 = value + 1;
                     if (value - 1 < FanTemp5) FanTemp5 = value - 1;
-
-                    _eeprom[fan_temp6_addr] = (byte)value;
                 }
             }
         }
@@ -594,9 +594,9 @@ namespace PAControlBoard
             {
                 if (value >= FAN_TEMPERATURE_MIN + 6 && value <= FAN_TEMPERATURE_MAX)
                 {
-                    if (value - 1 < FanTemp6) FanTemp6 = value - 1;
-
                     _eeprom[fan_temp7_addr] = (byte)value;
+
+                    if (value - 1 < FanTemp6) FanTemp6 = value - 1;
                 }
             }
         }
@@ -993,9 +993,9 @@ namespace PAControlBoard
             set 
             {
                 byte[] data = Encoding.UTF8.GetBytes(value);
-                // ConstrainedCopy writes the whole encoded string. Multibyte UTF-8 characters take
-                // more than one byte each, so the byte length can differ from the character count.
-                Array.ConstrainedCopy(data, 0, _eeprom, user_str_value_addr, data.Length);
+                // ConstrainedCopy writes at most the 16 bytes of the field. Multibyte UTF-8 characters
+                // take more than one byte each, so the byte length can differ from the character count.
+                Array.ConstrainedCopy(data, 0, _eeprom, user_str_value_addr, Math.Min(data.Length, 16));
                 if (data.Length < 16)
                 {
                     for (int i=data.Length; i < 16; i++)

@@ -101,6 +101,13 @@ namespace PAControlBoard.Tests
             Assert.Equal(new decimal[] { 15, 16, 17, 18, 19, 20, 104 }, FanTemps(settings));
             settings.FanTemp1 = 115;
             Assert.Equal(15, settings.FanTemp1);
+
+            byte[] file = Saved(new Settings());
+            file[14] = 115;
+            file[15] = 114;
+            settings = Loaded(file);
+            Assert.True(settings.CorrectValues());
+            Assert.Equal(new decimal[] { 114, 115, 116, 117, 118, 119, 120 }, FanTemps(settings));
         }
 
         private static decimal[] FanTemps(Settings s)
@@ -199,13 +206,20 @@ namespace PAControlBoard.Tests
         }
 
         [Fact]
-        public void ShortUserStringKeepsItsTerminator()
+        public void UserStringKeepsToItsField()
         {
             Settings settings = new Settings();
+            byte[] defaults = Saved(settings);
             settings.UserStrValue = "Hello";
             byte[] file = Saved(settings);
             Assert.Equal("Hello           ", settings.UserStrValue);
             Assert.Equal(0, file[69]);
+
+            settings.UserStrValue = "This message is much too long";
+            file = Saved(settings);
+            Array.Copy(file, 53, defaults, 53, 16);
+            Assert.Equal(defaults, file);
+            Assert.Equal("This message is ", settings.UserStrValue);
         }
 
         [Fact]
