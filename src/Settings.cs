@@ -344,7 +344,7 @@ namespace PAControlBoard
             }
             set 
             {
-                _eeprom[DELAY_VALUE_ADDR] = (byte)((decimal)value / (decimal)Settings.lorrazo_base_time);
+                _eeprom[DELAY_VALUE_ADDR] = (byte)(value / Settings.lorrazo_base_time);
             }
         }
 
@@ -356,7 +356,7 @@ namespace PAControlBoard
             }
             set
             {
-                _eeprom[scale_delay_addr] = (byte)((decimal)value / (decimal)Settings.lorrazo_base_time);
+                _eeprom[scale_delay_addr] = (byte)(value / Settings.lorrazo_base_time);
             }
         }
         public decimal ScalePeakDelay
@@ -367,14 +367,14 @@ namespace PAControlBoard
             }
             set 
             {
-                _eeprom[SCALE_PEAK_DELAY_ADDR] = (byte)((decimal)value / (decimal)Settings.lorrazo_base_time);
+                _eeprom[SCALE_PEAK_DELAY_ADDR] = (byte)(value / Settings.lorrazo_base_time);
             }
         }
         public decimal CurrentScaleIMax
         {
             get
             {
-                return (decimal)_eeprom[current_sensor_scale_i_max_addr];
+                return _eeprom[current_sensor_scale_i_max_addr];
             }
             set
             {
@@ -457,7 +457,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[TEMPERATURE_FAN_START_ADDR];
+                return _eeprom[TEMPERATURE_FAN_START_ADDR];
             }
             set 
             {
@@ -469,7 +469,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[fan_steps_addr];
+                return _eeprom[fan_steps_addr];
             }
             set 
             {
@@ -481,7 +481,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[fan_temp1_addr];
+                return _eeprom[fan_temp1_addr];
             }
             set 
             {
@@ -500,7 +500,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[fan_temp2_addr];
+                return _eeprom[fan_temp2_addr];
             }
             set
             {
@@ -517,7 +517,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[fan_temp3_addr];
+                return _eeprom[fan_temp3_addr];
             }
             set
             {
@@ -534,7 +534,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[fan_temp4_addr];
+                return _eeprom[fan_temp4_addr];
             }
             set 
             {
@@ -552,7 +552,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[fan_temp5_addr];
+                return _eeprom[fan_temp5_addr];
             }
             set 
             {
@@ -570,7 +570,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[fan_temp6_addr];
+                return _eeprom[fan_temp6_addr];
             }
             set
             {
@@ -588,7 +588,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[fan_temp7_addr];
+                return _eeprom[fan_temp7_addr];
             }
             set 
             {
@@ -606,7 +606,7 @@ namespace PAControlBoard
             {
                 // The PWM duty is stored complemented in EEPROM; see ReverseByte. The getter
                 // undoes this, so callers always see the plain 0–255 duty.
-                return (decimal)ReverseByte(_eeprom[fan_pwm1_addr]);
+                return ReverseByte(_eeprom[fan_pwm1_addr]);
             }
             set 
             {
@@ -618,7 +618,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)ReverseByte(_eeprom[fan_pwm2_addr]);
+                return ReverseByte(_eeprom[fan_pwm2_addr]);
             }
             set
             {
@@ -630,7 +630,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)ReverseByte(_eeprom[fan_pwm3_addr]);
+                return ReverseByte(_eeprom[fan_pwm3_addr]);
             }
             set
             {
@@ -642,7 +642,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)ReverseByte(_eeprom[fan_pwm4_addr]);
+                return ReverseByte(_eeprom[fan_pwm4_addr]);
             }
             set
             {
@@ -654,7 +654,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)ReverseByte(_eeprom[fan_pwm5_addr]);
+                return ReverseByte(_eeprom[fan_pwm5_addr]);
             }
             set
             {
@@ -666,7 +666,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)ReverseByte(_eeprom[fan_pwm6_addr]);
+                return ReverseByte(_eeprom[fan_pwm6_addr]);
             }
             set
             {
@@ -678,7 +678,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)ReverseByte(_eeprom[fan_pwm7_addr]);
+                return ReverseByte(_eeprom[fan_pwm7_addr]);
             }
             set
             {
@@ -690,11 +690,11 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[seq_time_interval0_addr] * (decimal)lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval0_addr] * lorrazo_base_time;
             }
             set 
             {
-                _eeprom[seq_time_interval0_addr] = (byte)((decimal)value / (decimal)lorrazo_base_time);
+                _eeprom[seq_time_interval0_addr] = (byte)(value / lorrazo_base_time);
             }
         }
 
@@ -702,11 +702,11 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[seq_time_interval1_addr] * (decimal)lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval1_addr] * lorrazo_base_time;
             }
             set 
             {
-                _eeprom[seq_time_interval1_addr] = (byte)((decimal)value / (decimal)lorrazo_base_time);
+                _eeprom[seq_time_interval1_addr] = (byte)(value / lorrazo_base_time);
             }
         }
 
@@ -714,11 +714,11 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[seq_time_interval2_addr] * (decimal)lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval2_addr] * lorrazo_base_time;
             }
             set 
             {
-                _eeprom[seq_time_interval2_addr] = (byte)((decimal)value / (decimal)lorrazo_base_time);
+                _eeprom[seq_time_interval2_addr] = (byte)(value / lorrazo_base_time);
             }
         }
 
@@ -726,11 +726,11 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[seq_time_interval3_addr] * (decimal)lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval3_addr] * lorrazo_base_time;
             }
             set
             {
-                _eeprom[seq_time_interval3_addr] = (byte)((decimal)value / (decimal)lorrazo_base_time);
+                _eeprom[seq_time_interval3_addr] = (byte)(value / lorrazo_base_time);
             }
         }
 
@@ -738,11 +738,11 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[seq_pa_relay_time_interval_addr] * (decimal)lorrazo_base_time;
+                return (decimal)_eeprom[seq_pa_relay_time_interval_addr] * lorrazo_base_time;
             }
             set
             {
-                _eeprom[seq_pa_relay_time_interval_addr] = (byte)((decimal)value / (decimal)lorrazo_base_time);
+                _eeprom[seq_pa_relay_time_interval_addr] = (byte)(value / lorrazo_base_time);
             }
         }
 
@@ -750,13 +750,13 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[seq_time_interval1_addr] * (decimal)lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval1_addr] * lorrazo_base_time;
             }
             set 
             {
                 // One delay drives intervals 1, 2 and the PA relay together, clamped to 50 ticks
                 // (1000 ms). Intervals 0 and 3 are always forced to 0.
-                if ((decimal)value / (decimal)lorrazo_base_time > SEQ_MAX)
+                if (value / lorrazo_base_time > SEQ_MAX)
                 {
                     _eeprom[seq_time_interval1_addr] = SEQ_MAX;
                     _eeprom[seq_time_interval2_addr] = SEQ_MAX;
@@ -771,7 +771,7 @@ namespace PAControlBoard
                 }
                 else
                     _eeprom[seq_time_interval1_addr] = _eeprom[seq_time_interval2_addr] = _eeprom[seq_pa_relay_time_interval_addr]
-                        = (byte)((decimal)value / (decimal)lorrazo_base_time);
+                        = (byte)(value / lorrazo_base_time);
                 _eeprom[seq_time_interval0_addr] = 0;
                 _eeprom[seq_time_interval3_addr] = 0;
             }
@@ -790,12 +790,12 @@ namespace PAControlBoard
                 if (value >= temperature_warning_min && value < temperature_warning_max)
                 {
                     if (value < _eeprom[temperature_warning2_addr])
-                        _eeprom[temperature_warning1_addr] = (byte)value;
+                        _eeprom[temperature_warning1_addr] = value;
                     else
                     {
-                        _eeprom[temperature_warning1_addr] = (byte)value;
+                        _eeprom[temperature_warning1_addr] = value;
                         value = (byte)(value + 1);
-                        _eeprom[temperature_warning2_addr] = (byte)value;
+                        _eeprom[temperature_warning2_addr] = value;
                     }
                 }
             }
@@ -815,12 +815,12 @@ namespace PAControlBoard
                 {
                     if (value <= _eeprom[temperature_warning1_addr])
                     {
-                        _eeprom[temperature_warning2_addr] = (byte)value;
+                        _eeprom[temperature_warning2_addr] = value;
                         value = (byte)(value - 1);
-                        _eeprom[temperature_warning1_addr] = (byte)value;
+                        _eeprom[temperature_warning1_addr] = value;
                     }
                     else
-                        _eeprom[temperature_warning2_addr] = (byte)value;
+                        _eeprom[temperature_warning2_addr] = value;
                 }
             }
         }
@@ -829,7 +829,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)BitConverter.ToUInt16(_eeprom, swr_warning1_addr) / (decimal)1000;
+                return (decimal)BitConverter.ToUInt16(_eeprom, swr_warning1_addr) / 1000;
             }
             set 
             {
@@ -862,7 +862,7 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)BitConverter.ToUInt16(_eeprom, swr_warning2_addr) / (decimal)1000;
+                return (decimal)BitConverter.ToUInt16(_eeprom, swr_warning2_addr) / 1000;
             }
             set 
             {
@@ -912,7 +912,7 @@ namespace PAControlBoard
             }
             set 
             {
-                byte data = (byte)((value * 10));
+                byte data = (byte)(value * 10);
                 if (data >= swr_protection_min && data <= swr_protection_max)
                 {
                     byte[] bytes = BitConverter.GetBytes((Int16)data);
@@ -955,7 +955,7 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[temp_hysteresis_addr];
+                return _eeprom[temp_hysteresis_addr];
             }
             set
             {
@@ -1611,12 +1611,12 @@ namespace PAControlBoard
             // warning 2 below protection, each adjusted 0.1 below the next.
             if (SwrWarning1 > SwrWarning2)
             {
-                SwrWarning1 = SwrWarning2 - (decimal)0.1;
+                SwrWarning1 = SwrWarning2 - 0.1m;
                 cor_flag = true;
             }
             if (SwrWarning2 > SwrProtection)
             {
-                SwrWarning2 = SwrProtection - (decimal)0.1;
+                SwrWarning2 = SwrProtection - 0.1m;
                 cor_flag = true;
             } 
 
