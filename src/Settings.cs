@@ -18,7 +18,7 @@ namespace PAControlBoard
         private const int eeprom_bytes      = 100;
         private const int eeprom_read_timeout = 500;
         private const int eeprom_write_timeout = 1000;
-        public const int lorrazo_base_time = 20;
+        public const int delay_base_time = 20;
 
         private const byte pa_control_board_device_id = 10;
         private const int response_timeout = 50;
@@ -155,7 +155,7 @@ namespace PAControlBoard
         private const int PA_ENABLE_DEFAULT = 1;
         private const int LNA_ENABLE_DEFAULT = 1;
         private const int SOUND_ENABLE_DEFAULT = 1;
-        private const int PWR_CALC_FLAG_DEDAULT = 1;
+        private const int PWR_CALC_FLAG_DEFAULT = 1;
         private const int DISP_PEAK_VALUE_FLAG_DEFAULT = 1;
         private const int USER_STR_FLAG_DEFAULT = 1;
         private const string USER_STR_VALUE_DEFAULT = "  User message  ";
@@ -163,7 +163,7 @@ namespace PAControlBoard
         private const byte TEMP_HYSTERESIS_DEFAULT = 0;
         private const byte TEMP_HYSTERESIS_MAX = 10;
         private const int MAX_PROFILE_SIZE = 100;
-        private const int header_size = 33;
+        private const int firmware_header_size = 33;
         private const byte device_id = 10;
 
         private const decimal SWR_PROTECTION_DEFAULT = 2.5m;
@@ -248,7 +248,7 @@ namespace PAControlBoard
             _eeprom[pa_enable_addr]             = PA_ENABLE_DEFAULT;
             _eeprom[lna_enable_addr]            = LNA_ENABLE_DEFAULT;
             _eeprom[sound_enable_addr]          = SOUND_ENABLE_DEFAULT;
-            _eeprom[pwr_calc_flag_addr]         = PWR_CALC_FLAG_DEDAULT;
+            _eeprom[pwr_calc_flag_addr]         = PWR_CALC_FLAG_DEFAULT;
             _eeprom[display_peak_value_flag_addr]= DISP_PEAK_VALUE_FLAG_DEFAULT;
             _eeprom[temp_hysteresis_addr]       = TEMP_HYSTERESIS_DEFAULT;
             _eeprom[user_str_flag_addr]         = USER_STR_FLAG_DEFAULT;
@@ -340,11 +340,11 @@ namespace PAControlBoard
                 // Delays are stored in 20 ms ticks. A setting of 500 is stored as 25, and the
                 // getter returns 25 × 20 = 500. The cast to byte truncates, so 510 is also stored
                 // as 25.
-                return (decimal)_eeprom[DELAY_VALUE_ADDR] * Settings.lorrazo_base_time;
+                return (decimal)_eeprom[DELAY_VALUE_ADDR] * Settings.delay_base_time;
             }
             set 
             {
-                _eeprom[DELAY_VALUE_ADDR] = (byte)(value / Settings.lorrazo_base_time);
+                _eeprom[DELAY_VALUE_ADDR] = (byte)(value / Settings.delay_base_time);
             }
         }
 
@@ -352,22 +352,22 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[scale_delay_addr] * Settings.lorrazo_base_time;
+                return (decimal)_eeprom[scale_delay_addr] * Settings.delay_base_time;
             }
             set
             {
-                _eeprom[scale_delay_addr] = (byte)(value / Settings.lorrazo_base_time);
+                _eeprom[scale_delay_addr] = (byte)(value / Settings.delay_base_time);
             }
         }
         public decimal ScalePeakDelay
         {
             get 
             {
-                return (decimal)_eeprom[SCALE_PEAK_DELAY_ADDR] * Settings.lorrazo_base_time;
+                return (decimal)_eeprom[SCALE_PEAK_DELAY_ADDR] * Settings.delay_base_time;
             }
             set 
             {
-                _eeprom[SCALE_PEAK_DELAY_ADDR] = (byte)(value / Settings.lorrazo_base_time);
+                _eeprom[SCALE_PEAK_DELAY_ADDR] = (byte)(value / Settings.delay_base_time);
             }
         }
         public decimal CurrentScaleIMax
@@ -604,13 +604,13 @@ namespace PAControlBoard
         {
             get 
             {
-                // The PWM duty is stored complemented in EEPROM; see ReverseByte. The getter
+                // The PWM duty is stored complemented in EEPROM; see ComplementByte. The getter
                 // undoes this, so callers always see the plain 0–255 duty.
-                return ReverseByte(_eeprom[fan_pwm1_addr]);
+                return ComplementByte(_eeprom[fan_pwm1_addr]);
             }
             set 
             {
-                _eeprom[fan_pwm1_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm1_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -618,11 +618,11 @@ namespace PAControlBoard
         {
             get
             {
-                return ReverseByte(_eeprom[fan_pwm2_addr]);
+                return ComplementByte(_eeprom[fan_pwm2_addr]);
             }
             set
             {
-                _eeprom[fan_pwm2_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm2_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -630,11 +630,11 @@ namespace PAControlBoard
         {
             get
             {
-                return ReverseByte(_eeprom[fan_pwm3_addr]);
+                return ComplementByte(_eeprom[fan_pwm3_addr]);
             }
             set
             {
-                _eeprom[fan_pwm3_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm3_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -642,11 +642,11 @@ namespace PAControlBoard
         {
             get
             {
-                return ReverseByte(_eeprom[fan_pwm4_addr]);
+                return ComplementByte(_eeprom[fan_pwm4_addr]);
             }
             set
             {
-                _eeprom[fan_pwm4_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm4_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -654,11 +654,11 @@ namespace PAControlBoard
         {
             get
             {
-                return ReverseByte(_eeprom[fan_pwm5_addr]);
+                return ComplementByte(_eeprom[fan_pwm5_addr]);
             }
             set
             {
-                _eeprom[fan_pwm5_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm5_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -666,11 +666,11 @@ namespace PAControlBoard
         {
             get
             {
-                return ReverseByte(_eeprom[fan_pwm6_addr]);
+                return ComplementByte(_eeprom[fan_pwm6_addr]);
             }
             set
             {
-                _eeprom[fan_pwm6_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm6_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -678,11 +678,11 @@ namespace PAControlBoard
         {
             get
             {
-                return ReverseByte(_eeprom[fan_pwm7_addr]);
+                return ComplementByte(_eeprom[fan_pwm7_addr]);
             }
             set
             {
-                _eeprom[fan_pwm7_addr] = ReverseByte((byte)value);
+                _eeprom[fan_pwm7_addr] = ComplementByte((byte)value);
             }
         }
 
@@ -690,11 +690,11 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[seq_time_interval0_addr] * lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval0_addr] * delay_base_time;
             }
             set 
             {
-                _eeprom[seq_time_interval0_addr] = (byte)(value / lorrazo_base_time);
+                _eeprom[seq_time_interval0_addr] = (byte)(value / delay_base_time);
             }
         }
 
@@ -702,11 +702,11 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[seq_time_interval1_addr] * lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval1_addr] * delay_base_time;
             }
             set 
             {
-                _eeprom[seq_time_interval1_addr] = (byte)(value / lorrazo_base_time);
+                _eeprom[seq_time_interval1_addr] = (byte)(value / delay_base_time);
             }
         }
 
@@ -714,11 +714,11 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[seq_time_interval2_addr] * lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval2_addr] * delay_base_time;
             }
             set 
             {
-                _eeprom[seq_time_interval2_addr] = (byte)(value / lorrazo_base_time);
+                _eeprom[seq_time_interval2_addr] = (byte)(value / delay_base_time);
             }
         }
 
@@ -726,11 +726,11 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[seq_time_interval3_addr] * lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval3_addr] * delay_base_time;
             }
             set
             {
-                _eeprom[seq_time_interval3_addr] = (byte)(value / lorrazo_base_time);
+                _eeprom[seq_time_interval3_addr] = (byte)(value / delay_base_time);
             }
         }
 
@@ -738,11 +738,11 @@ namespace PAControlBoard
         {
             get
             {
-                return (decimal)_eeprom[seq_pa_relay_time_interval_addr] * lorrazo_base_time;
+                return (decimal)_eeprom[seq_pa_relay_time_interval_addr] * delay_base_time;
             }
             set
             {
-                _eeprom[seq_pa_relay_time_interval_addr] = (byte)(value / lorrazo_base_time);
+                _eeprom[seq_pa_relay_time_interval_addr] = (byte)(value / delay_base_time);
             }
         }
 
@@ -750,13 +750,13 @@ namespace PAControlBoard
         {
             get 
             {
-                return (decimal)_eeprom[seq_time_interval1_addr] * lorrazo_base_time;
+                return (decimal)_eeprom[seq_time_interval1_addr] * delay_base_time;
             }
             set 
             {
                 // One delay drives intervals 1, 2 and the PA relay together, clamped to 50 ticks
                 // (1000 ms). Intervals 0 and 3 are always forced to 0.
-                if (value / lorrazo_base_time > SEQ_MAX)
+                if (value / delay_base_time > SEQ_MAX)
                 {
                     _eeprom[seq_time_interval1_addr] = SEQ_MAX;
                     _eeprom[seq_time_interval2_addr] = SEQ_MAX;
@@ -771,7 +771,7 @@ namespace PAControlBoard
                 }
                 else
                     _eeprom[seq_time_interval1_addr] = _eeprom[seq_time_interval2_addr] = _eeprom[seq_pa_relay_time_interval_addr]
-                        = (byte)(value / lorrazo_base_time);
+                        = (byte)(value / delay_base_time);
                 _eeprom[seq_time_interval0_addr] = 0;
                 _eeprom[seq_time_interval3_addr] = 0;
             }
@@ -1470,11 +1470,11 @@ namespace PAControlBoard
                 // The image starts right after the 33-byte file header (25 signature bytes, 4
                 // device bytes, 2 firmware-size bytes, 2 EEPROM-size bytes). The board's EEPROM
                 // image follows the firmware directly in the file.
-                Array.ConstrainedCopy(firmware_file_buf, header_size, _firmware, 0, firmware_size);
+                Array.ConstrainedCopy(firmware_file_buf, firmware_header_size, _firmware, 0, firmware_size);
                 // The first four EEPROM bytes (device ID, board ID, software major and minor)
                 // always come from the file, so the version stored with the settings matches the
                 // firmware being flashed.
-                Array.ConstrainedCopy(firmware_file_buf, header_size + firmware_size, _eeprom, 0, HEADER_SIZE);
+                Array.ConstrainedCopy(firmware_file_buf, firmware_header_size + firmware_size, _eeprom, 0, HEADER_SIZE);
 
                 // A cell is taken from the file only if it still holds 255, the erased value.
                 // After a clear every cell is filled from the file. Without a clear, settings
@@ -1483,7 +1483,7 @@ namespace PAControlBoard
                 {
                     if (_eeprom[i] == 255)
                     {
-                        _eeprom[i] = firmware_file_buf[header_size + firmware_size + i];
+                        _eeprom[i] = firmware_file_buf[firmware_header_size + firmware_size + i];
                     }
                 }
             }
@@ -1792,11 +1792,11 @@ namespace PAControlBoard
             return cor_flag;
         }
 
-        private static byte ReverseByte(byte srcByte)
+        private static byte ComplementByte(byte srcByte)
         {
-            // This is a bitwise complement, not a bit reversal. The low byte of ~x is 255 − x, for
-            // example 65 is stored as 190 and 255 as 0. Applying it twice gives back the original
-            // value, which is why both the getter and the setter use it.
+            // The low byte of ~x is 255 − x, for example 65 is stored as 190 and 255 as 0.
+            // Applying it twice gives back the original value, which is why both the getter and
+            // the setter use it.
             Int16 val = (Int16)(~srcByte);
             byte[] data = BitConverter.GetBytes(val);
             return data[0];
