@@ -1509,7 +1509,7 @@ namespace PAControlBoard
 
             if ((ZLine != 50) && (ZLine != 75))
             {
-                ZLine = 50;
+                ZLine = ZLINE_DEFAULT;
                 cor_flag = true;
             }
 
@@ -1538,7 +1538,7 @@ namespace PAControlBoard
                 cor_flag = true;
             }
 
-            if (CurrentSensorType > 3)
+            if (CurrentSensorType > CURRENT_SENSOR_TYPE_MAX)
             {
                 CurrentSensorType = CURRENT_SENSOR_TYPE_DEFAULT;
                 cor_flag = true;
